@@ -34,7 +34,7 @@ namespace SolbeTia.Core
         private Settings settingsPage;
         private Download downloadPage;
         private Tags tagPage;
-        private Converter convertPage;
+        private Views.Converter convertPage;
         private Search searchPage;
         private Update updatePage;
 
@@ -45,7 +45,7 @@ namespace SolbeTia.Core
             settingsPage = Settings.Instance;
             downloadPage = Download.Instance;
             tagPage = Tags.Instance;
-            convertPage = Converter.Instance;
+            convertPage = Views.Converter.Instance;
             searchPage = Search.Instance;
             updatePage = Update.Instance;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Track = SolbeTia.Core.Workers.SongInfo;
 
 namespace SolbeTia.Core.DataModels
 {

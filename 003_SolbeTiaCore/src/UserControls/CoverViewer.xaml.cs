@@ -38,7 +38,7 @@ namespace SolbeTia.Core.UserControls
                     try
                     {
                         // Save the selected cover image to the Mp3Tag file
-                        var file = TagLib.File.Create(selectedFile.FileName);
+                        var file = TagLib.File.Create(selectedFile.FullPath);
                         Picture coverPicture = new Picture(coverImagePath)
                         {
                             Type = PictureType.FrontCover,

@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using SolbeTia.Licensing;
 using Microsoft.Win32;
 using TagLib;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace SolbeTia.Core.Views
 {
