@@ -2,6 +2,7 @@
 // writes in one JSON file in the user's application-data folder.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 
@@ -33,6 +34,8 @@ namespace PureWPF.Config
         }
 
         private static int GetInt(string key, int fallback) => int.TryParse(Get(key), out var value) ? value : fallback;
+        private static double GetDouble(string key, double fallback) =>
+            double.TryParse(Get(key), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : fallback;
 
         public static string GetTheme() => Get("Theme", "Light");
         public static void SetTheme(string value) => Set("Theme", value);
@@ -41,13 +44,12 @@ namespace PureWPF.Config
         public static string GetLanguage() => Get("Language", "en");
         public static void SetLanguage(string value) => Set("Language", value);
 
-        public static (double Width, double Height) GetWindowSize() =>
-            (double.TryParse(Get("WindowWidth"), out var width) ? width : 1200, double.TryParse(Get("WindowHeight"), out var height) ? height : 800);
+        public static (double Width, double Height) GetWindowSize() => (GetDouble("WindowWidth", 1200), GetDouble("WindowHeight", 800));
 
         public static void SetWindowSize(double width, double height)
         {
-            Set("WindowWidth", width.ToString());
-            Set("WindowHeight", height.ToString());
+            Set("WindowWidth", width.ToString(CultureInfo.InvariantCulture));
+            Set("WindowHeight", height.ToString(CultureInfo.InvariantCulture));
         }
 
         public static string GetAudioFormat() => Get("AudioFormat", "mp3");
