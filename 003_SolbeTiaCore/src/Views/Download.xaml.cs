@@ -248,7 +248,7 @@ namespace SolbeTia.Core.Views
                     // out of order. Index 0 gives "01", and index 99 gives "100".
                     string trackNumber = (index + 1).ToString("D2"); // 01, 02, etc.
                     string title = metadata.Title ?? "Unknown Title";
-                    string fileName = $"{trackNumber} - {ToPathSegment(title)}.mp3"; // Ensure .mp3 extension
+                    string fileName = $"{trackNumber} - {ToPathSegment(title)}"; // DownloadVideoAsync adds the extension
                     string outputPath = Path.Combine(targetDirectory, fileName);
 
                     var downloadItem = new DownloadItem
