@@ -34,8 +34,8 @@ namespace SolbeTia.Updater
             _messageService = MessageService.Instance;
             _messageService.NotificationReceived += OnNotificationReceived;
 
-            // Get the version of SolbeTia.Core.dll
-            string corePath = Path.Combine(installPath, "SolbeTia.Core.dll");
+            // Get the version of SolbeTia.dll
+            string corePath = Path.Combine(installPath, "SolbeTia.dll");
             string version = VersionTools.GetEmbeddedVersionFromDll(corePath);
             if (version=="Unknown version")
             {

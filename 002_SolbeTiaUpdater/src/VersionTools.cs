@@ -1,6 +1,6 @@
 using System;
 using System.IO;          // Added for File operations
-using System.IO.Compression; // Added for ZipArchive
+using System.Reflection;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -14,19 +14,20 @@ namespace SolbeTia.Updater
         /// <summary>
         /// Retrieves the version string from version.txt embedded in the DLL.
         /// </summary>
-        /// <param name="dllPath">Full path to SolbeTia.Core.dll</param>
+        /// <param name="dllPath">Full path to SolbeTia.dll</param>
         /// <returns>The version string from version.txt, "Unknown" or "Unknown version"</returns>
         public static string GetEmbeddedVersionFromDll(string dllPath)
         {
             try
             {
-                using var archive = ZipFile.OpenRead(dllPath);
-                var entry = archive.Entries.FirstOrDefault(e =>
-                    e.FullName.EndsWith("version.txt", StringComparison.OrdinalIgnoreCase));
+                // Loaded from its bytes, so the file stays free for the update to replace.
+                var assembly = Assembly.Load(File.ReadAllBytes(dllPath));
+                var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(name =>
+                    name.EndsWith("version.txt", StringComparison.OrdinalIgnoreCase));
 
-                if (entry == null) return "Unknown";
+                if (resourceName == null) return "Unknown";
 
-                using var reader = new StreamReader(entry.Open());
+                using var reader = new StreamReader(assembly.GetManifestResourceStream(resourceName));
                 return reader.ReadLine()?.Trim() ?? "Unknown";
             }
             catch

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using SolbeTia.Core.Services;
 using SolbeTia.Updater;
 
@@ -18,21 +17,13 @@ public class UpdateTests
     }
 
     [Fact]
-    public void GetEmbeddedVersionFromDll_ReadsVersionTxtFromTheArchive()
+    public void GetEmbeddedVersionFromDll_ReadsVersionTxtFromTheBuiltAssembly()
     {
         string folder = TestSetup.TempFolder();
-        string withVersion = Path.Combine(folder, "with.dll");
-        string withoutVersion = Path.Combine(folder, "without.dll");
-        using (var archive = ZipFile.Open(withVersion, ZipArchiveMode.Create))
-        using (var writer = new StreamWriter(archive.CreateEntry("res/version.txt").Open()))
-            writer.Write(" 2.4.1 \nsecond line\n");
-        using (var archive = ZipFile.Open(withoutVersion, ZipArchiveMode.Create))
-            archive.CreateEntry("readme.txt");
-        string notZip = TestSetup.NotAudio(folder);
 
-        Assert.Equal("2.4.1", VersionTools.GetEmbeddedVersionFromDll(withVersion));
-        Assert.Equal("Unknown", VersionTools.GetEmbeddedVersionFromDll(withoutVersion));
-        Assert.Equal("Unknown version", VersionTools.GetEmbeddedVersionFromDll(notZip));
+        Assert.Equal(VersionHelper.GetCurrentVersion(), VersionTools.GetEmbeddedVersionFromDll(Path.Combine(AppContext.BaseDirectory, "SolbeTia.dll")));
+        Assert.Equal("Unknown", VersionTools.GetEmbeddedVersionFromDll(Path.Combine(AppContext.BaseDirectory, "PureWPF.dll")));
+        Assert.Equal("Unknown version", VersionTools.GetEmbeddedVersionFromDll(TestSetup.NotAudio(folder)));
         Assert.Equal("Unknown version", VersionTools.GetEmbeddedVersionFromDll(Path.Combine(folder, "missing.dll")));
     }
 }

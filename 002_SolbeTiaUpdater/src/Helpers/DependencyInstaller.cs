@@ -96,7 +96,7 @@ namespace SolbeTia.Updater.Helpers
                 {
                     var data = await response.Content.ReadAsByteArrayAsync();
                     System.IO.File.WriteAllBytes(ffmpegZipPath, data);
-                    System.IO.Compression.ZipFile.ExtractToDirectory(ffmpegZipPath, ffmpegExtractPath);
+                    System.IO.Compression.ZipFile.ExtractToDirectory(ffmpegZipPath, ffmpegExtractPath, overwriteFiles: true);
 
                     // Recursively search for the "bin" folder
                     string binFolder = FindFileRecursively(ffmpegExtractPath, "bin");
@@ -158,7 +158,7 @@ namespace SolbeTia.Updater.Helpers
                 {
                     var data = await response.Content.ReadAsByteArrayAsync();
                     System.IO.File.WriteAllBytes(fpcalcZipPath, data);
-                    System.IO.Compression.ZipFile.ExtractToDirectory(fpcalcZipPath, fpcalcExtractPath);
+                    System.IO.Compression.ZipFile.ExtractToDirectory(fpcalcZipPath, fpcalcExtractPath, overwriteFiles: true);
 
                     // Recursively search for "fpcalc.exe"
                     string fpcalcExePath = FindFileRecursively(fpcalcExtractPath, "fpcalc.exe");

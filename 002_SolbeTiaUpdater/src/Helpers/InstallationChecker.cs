@@ -60,7 +60,7 @@ namespace SolbeTia.Updater.Helpers
 
             // 2. Check if the main application update is necessary.
             string latestVersion = await VersionTools.GetLatestGitHubVersionAsync();
-            string currentVersion = VersionTools.GetEmbeddedVersionFromDll(Path.Combine(installPath, "SolbeTia.Core.dll"));
+            string currentVersion = VersionTools.GetEmbeddedVersionFromDll(Path.Combine(installPath, "SolbeTia.dll"));
 
             if (currentVersion != latestVersion)
             {

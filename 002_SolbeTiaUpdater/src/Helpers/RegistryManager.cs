@@ -21,13 +21,10 @@ namespace SolbeTia.Updater.Helpers
                 // First, attempt to open the key for reading.
                 using (RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath))
                 {
-                    if (regKey != null)
+                    installPath = regKey?.GetValue("InstallPath") as string;
+                    if (installPath == null)
                     {
-                        installPath = regKey.GetValue("InstallPath") as string;
-                    }
-                    else
-                    {
-                        // Registry key not found — auto-generate it.
+                        // Registry key or its InstallPath value not found — auto-generate it.
                         installPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                         
                         using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(keyPath))
@@ -53,8 +50,9 @@ namespace SolbeTia.Updater.Helpers
             }
             catch (Exception ex)
             {
-                // Logging the error.
+                // Logging the error; an unreadable registry also falls back to the current directory.
                 MessageService.Instance.LogMessage("Registry write failed: " + ex.Message);
+                installPath ??= AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             }
 
             return installPath;
