@@ -65,14 +65,15 @@ namespace SolbeTia.Core.Services
             {
                 if (process != null)
                 {
+                    // Read error stream too, so we can show any "ERROR: ..." messages
+                    var errorTask = process.StandardError.ReadToEndAsync();
+
                     // Read standard output
                     string output = await process.StandardOutput.ReadToEndAsync();
+                    string errorOutput = await errorTask;
 
-                    // Read error stream too, so we can show any "ERROR: ..." messages
-                    string errorOutput = await process.StandardError.ReadToEndAsync();
-
-                    // Both streams are read in full before waiting, so a full pipe cannot stall
-                    // the exit.
+                    // Both streams are read together and in full before waiting, so a full pipe
+                    // cannot stall the exit.
                     process.WaitForExit();
 
                     if (!string.IsNullOrWhiteSpace(errorOutput))
@@ -114,7 +115,7 @@ namespace SolbeTia.Core.Services
         /// </summary>
         public async Task<DownloadItem> GetVideoMetadataAsync(string videoUrl)
         {
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -129,14 +130,14 @@ namespace SolbeTia.Core.Services
 
             process.Start();
 
-            // Only stdout is drained before the wait; stderr is read after exit and only on
-            // failure.
+            // Both streams are drained before the wait, so warnings on stderr cannot fill its pipe.
+            var errorTask = process.StandardError.ReadToEndAsync();
             string output = await process.StandardOutput.ReadToEndAsync();
             process.WaitForExit();
 
             if (process.ExitCode != 0)
             {
-                string error = await process.StandardError.ReadToEndAsync();
+                string error = await errorTask;
                 throw new Exception($"yt-dlp failed: {error}");
             }
 
@@ -206,8 +207,9 @@ namespace SolbeTia.Core.Services
                     // Crop the thumbnail to a 1:1 aspect ratio.
                     string croppedThumbnailPath = CropImageToSquare(thumbnailPath);
 
-                    // Embed the cropped thumbnail into the MP3 file using TagLib#.
-                    var audioFilePath = outputPath + ".mp3";
+                    // Embed the cropped thumbnail into the audio file using TagLib#; yt-dlp names
+                    // vorbis files .ogg, and aac and alac files .m4a.
+                    var audioFilePath = outputPath + "." + (audioFormat switch { "vorbis" => "ogg", "aac" or "alac" => "m4a", _ => audioFormat });
                     EmbedThumbnailIntoAudio(audioFilePath, croppedThumbnailPath);
 
                     // Clean up temporary thumbnail files.
@@ -265,7 +267,7 @@ namespace SolbeTia.Core.Services
                 string ext = Path.GetExtension(audioFilePath).ToLowerInvariant();
 
                 // Open the audio file
-                var file = TagLib.File.Create(audioFilePath);
+                using var file = TagLib.File.Create(audioFilePath);
 
                 // Read the bytes of the cropped thumbnail
                 var imageBytes = System.IO.File.ReadAllBytes(thumbnailPath);
@@ -371,7 +373,7 @@ namespace SolbeTia.Core.Services
             foreach (var argument in arguments)
                 psi.ArgumentList.Add(argument ?? string.Empty);
 
-            var process = new Process { StartInfo = psi };
+            using var process = new Process { StartInfo = psi };
 
             // Simple handlers to log output/errors
             process.OutputDataReceived += (sender, e) =>
@@ -401,6 +403,9 @@ namespace SolbeTia.Core.Services
             {
                 throw new Exception("Error running process: " + ex.Message, ex);
             }
+
+            if (process.ExitCode != 0)
+                throw new Exception($"{Path.GetFileName(exePath)} exited with code {process.ExitCode}");
         }
 
         /// <summary>
@@ -408,7 +413,7 @@ namespace SolbeTia.Core.Services
         /// </summary>
         public void DownloadVideo(string videoUrl, string downloadPath)
         {
-            // Stdout is redirected but never read; large output could fill the pipe before
+            // Stdout is redirected and read to its end, so large output cannot fill the pipe before
             // WaitForExit returns.
             ProcessStartInfo processInfo = new ProcessStartInfo
             {
@@ -422,7 +427,10 @@ namespace SolbeTia.Core.Services
             using (Process process = Process.Start(processInfo))
             {
                 if (process != null)
+                {
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
+                }
             }
         }
 
@@ -438,7 +446,7 @@ namespace SolbeTia.Core.Services
 
             var videoUrls = new List<string>();
 
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -452,6 +460,7 @@ namespace SolbeTia.Core.Services
             };
 
             process.Start();
+            var errorTask = process.StandardError.ReadToEndAsync();
 
             // Each --dump-json line is one playlist entry; lines that fail to parse are logged and
             // skipped.
@@ -479,8 +488,8 @@ namespace SolbeTia.Core.Services
 
             if (process.ExitCode != 0)
             {
-                // Stderr is read only after exit, and only when the exit code is nonzero.
-                string error = await process.StandardError.ReadToEndAsync();
+                // Stderr is drained alongside stdout, and shown only when the exit code is nonzero.
+                string error = await errorTask;
                 throw new Exception("yt-dlp failed: " + error);
             }
 
