@@ -5,7 +5,8 @@ namespace SolbeTia.Tests;
 public class SearchTests
 {
     /// <summary>
-    /// Hits the way yt-dlp's --dump-json prints them, one object a line, and one malformed object.
+    /// Hits the way yt-dlp's --dump-json prints them, one object a line, one malformed object, one
+    /// with a brace in its title and a live stream without a view count.
     /// </summary>
     private static readonly string[] Hits =
     {
@@ -15,6 +16,8 @@ public class SearchTests
         Hit("Few views", "https://example.test/few", "Music", 245, 10, "20210315"),
         Hit("Too old", "https://example.test/old", "Music", 245, 5000, "20190101"),
         "{\"title\": \"Broken\", \"view_count\": }",
+        Hit("Brace } kept", "https://example.test/brace", "Music", 245, 5000, "20210315"),
+        Hit("Live stream", "https://example.test/live", "Music", 245, 5000, "20210315").Replace("5000", "null"),
         Hit("Also kept", "https://example.test/also", null, 60, 2000000, "20220101")
     };
 
@@ -54,11 +57,13 @@ public class SearchTests
     {
         var options = new YtSearchOptions { Query = "my query", Limit = 5, MinViews = 100, FromDate = "20200101", ToDate = "20241231" };
 
-        var (results, args) = WithFakeYtDlp(string.Join("\n", Hits), "WARNING: only a warning\n",
-            folder => (YtSearch.PerformSearch(options), File.ReadAllText(Path.Combine(folder, "args.txt"))));
+        // More warnings than the stderr pipe holds.
+        string warnings = string.Concat(Enumerable.Repeat("WARNING: only a warning\n", 5000));
+        var (results, args) = WithFakeYtDlp(string.Join("\n", Hits), warnings, folder => Task.Run(() =>
+            (YtSearch.PerformSearch(options), File.ReadAllText(Path.Combine(folder, "args.txt")))).WaitAsync(TimeSpan.FromMinutes(1)).Result);
 
         Assert.StartsWith("ytsearch5:my query --dump-json", args);
-        Assert.Equal(new[] { "Kept song", "Also kept" }, results.Select(r => r.Title));
+        Assert.Equal(new[] { "Kept song", "Brace } kept", "Also kept" }, results.Select(r => r.Title));
         var kept = results[0];
         Assert.Equal("https://example.test/kept", kept.URL);
         Assert.Equal("00:04:05", kept.Duration);

@@ -38,12 +38,13 @@ namespace SolbeTia.Core.Services
             using (var outputReader = process.StandardOutput)
             using (var errorReader = process.StandardError)
             {
-                // Standard output is read in full before standard error; if yt-dlp fills the error
-                // pipe first, both processes can block.
+                // Standard error is read alongside standard output, so warnings that fill the error
+                // pipe cannot block yt-dlp.
+                var errorTask = errorReader.ReadToEndAsync();
                 string output = outputReader.ReadToEnd();
                 // write yt-dlp output to file
                 File.WriteAllText("yt-dlp-output.log", output);
-                string errorOutput = errorReader.ReadToEnd();
+                string errorOutput = errorTask.Result;
                 // Any stderr text that contains "WARNING:" is only logged, even if it also holds
                 // errors; any other non-empty stderr aborts the whole search.
                 if (!string.IsNullOrEmpty(errorOutput))
@@ -60,8 +61,8 @@ namespace SolbeTia.Core.Services
 
                 try
                 {
-                    // Use regex to extract each complete JSON object
-                    var jsonMatches = Regex.Matches(output, @"\{(?:[^{}]|(?<open>\{)|(?<-open>\}))*\}(?(open)(?!))", RegexOptions.Singleline);
+                    // Use regex to extract each complete JSON object; braces inside JSON strings are not counted
+                    var jsonMatches = Regex.Matches(output, @"\{(?:""(?:[^""\\]|\\.)*""|[^{}""]|(?<open>\{)|(?<-open>\}))*\}(?(open)(?!))", RegexOptions.Singleline);
                     var jsonLines = jsonMatches.Cast<Match>().Select(m => m.Value);
 
                     foreach (var jsonLine in jsonLines)
@@ -116,7 +117,7 @@ namespace SolbeTia.Core.Services
                 Title = item.Value<string>("title"),
                 URL = item.Value<string>("webpage_url"),
                 Uploader = item.Value<string>("uploader"),
-                Views = item.Value<long>("view_count"),
+                Views = item.Value<long?>("view_count") ?? 0,  // Live and upcoming streams have none
                 Duration = durationFormatted, // Store formatted duration
                 Tags = item["tags"]?.ToObject<List<string>>() ?? new List<string>(),
                 UploadDate = item.Value<string>("upload_date"),
