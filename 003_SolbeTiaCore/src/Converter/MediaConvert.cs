@@ -15,7 +15,7 @@ namespace SolbeTia.Core.Converter
 
         /// <summary>
         /// The encoder and container for each format the Converter page offers; the container is
-        /// named because the page's file extensions (.vorbis, .alac) mean nothing to ffmpeg.
+        /// named, so the format does not rest on the output's file extension.
         /// </summary>
         private static readonly Dictionary<string, (string Encoder, string Container)> Formats = new()
         {

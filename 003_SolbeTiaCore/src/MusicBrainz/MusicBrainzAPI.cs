@@ -166,7 +166,7 @@ namespace SolbeTia.Core.MusicBrainz
 
                 // The downloaded bytes are always labelled JPEG, whatever format the server
                 // returned.
-                var file = TagLib.File.Create(filePath);
+                using var file = TagLib.File.Create(filePath);
                 var picture = new TagLib.Picture
                 {
                     Data = imageData,

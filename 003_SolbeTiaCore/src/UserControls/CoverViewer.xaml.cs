@@ -43,7 +43,7 @@ namespace SolbeTia.Core.UserControls
                         {
                             Type = PictureType.FrontCover,
                             Description = "Cover Art",
-                            MimeType = "image/jpeg"
+                            MimeType = Picture.GetMimeFromExtension(coverImagePath)
                         };
 
                         // Replaces every picture in the tag with this single one, so any other
@@ -52,7 +52,7 @@ namespace SolbeTia.Core.UserControls
                         file.Save();
 
                         // The flag and preview change only after Save succeeds. On failure they
-                        // stay as they were and the error is only logged.
+                        // stay as they were and the error is shown and logged.
                         selectedFile.HasCoverArt = true;
                         MessageService.Instance.ShowNotification(Strings.CoverUpdated);
                         // The preview is read from the chosen image path, not from the tag just
@@ -61,6 +61,7 @@ namespace SolbeTia.Core.UserControls
                     }
                     catch (Exception ex)
                     {
+                        MessageService.Instance.ShowNotification($"{Strings.FailedUpdateCover} {ex.Message}");
                         MessageService.Instance.LogMessage("Failed to update cover art: " + ex.Message);
                     }
                 }

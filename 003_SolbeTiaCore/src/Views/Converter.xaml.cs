@@ -103,7 +103,7 @@ namespace SolbeTia.Core.Views
             if (!Directory.Exists(folderPath))
                 return;
 
-            string[] supportedExtensions = { ".mp3", ".m4a", ".flac", ".ogg", ".aac", ".wav" };
+            string[] supportedExtensions = { ".mp3", ".m4a", ".flac", ".ogg", ".aac", ".wav", ".opus" };
             // The extension filter is case-insensitive; only the top folder is scanned, without
             // subfolders.
             var files = Directory.EnumerateFiles(folderPath)
@@ -197,9 +197,16 @@ namespace SolbeTia.Core.Views
             {
                 foreach (var file in selected)
                 {
-                    // Output goes into the same folder under the original name with the new
-                    // extension; converting to the same format targets the source path itself.
-                    var outputFilePath = Path.Combine(SelectedFolder, Path.GetFileNameWithoutExtension(file.FileName!) + "." + selectedFormat.ToLowerInvariant());
+                    // Output goes into the same folder under the original name with the format's
+                    // usual extension; a file that already has it would be overwritten by its own
+                    // conversion, so it is skipped and kept.
+                    var extension = selectedFormat switch { "VORBIS" => "ogg", "ALAC" => "m4a", _ => selectedFormat.ToLowerInvariant() };
+                    var outputFilePath = Path.Combine(SelectedFolder, Path.GetFileNameWithoutExtension(file.FileName!) + "." + extension);
+                    if (string.Equals(outputFilePath, file.FullPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        MessageService.Instance.ShowNotification($"{file.FileName} is already a .{extension} file");
+                        continue;
+                    }
                     var mediaConvert = new MediaConvert();
                     await mediaConvert.ConvertMediaFileAsync(file.FullPath!, outputFilePath, selectedFormat, bitrateValue);
 

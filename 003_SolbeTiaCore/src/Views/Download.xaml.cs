@@ -206,6 +206,9 @@ namespace SolbeTia.Core.Views
         {
             // Step 1: Extract playlist items
             List<string> playlistItems = await _ytDlpService.ExtractPlaylistItemsAsync(playlistUrl);
+            // An album without items has nothing to queue; the other links go on.
+            if (playlistItems.Count == 0)
+                return;
 
             // Step 2: Fetch metadata for the album using the first track
             var albumMetadata = await _ytDlpService.GetVideoMetadataAsync(playlistItems.First());

@@ -38,6 +38,11 @@ public partial class Search : Page
     private readonly SearchCacheRepository _cacheRepository = new(DbPath);
     public ObservableCollection<YtSearchResult> SearchResults { get; set; } = new();
 
+    /// <summary>
+    /// Counts the searches started, so a search that a newer one has replaced shows nothing more.
+    /// </summary>
+    private int _searchId;
+
     private Search()
     {
         InitializeComponent();
@@ -49,6 +54,7 @@ public partial class Search : Page
 
     private async void btnSearch_Click(object sender, RoutedEventArgs e)
     {
+        int searchId = ++_searchId;
         var searchLimit = ConfigManager.GetSearchHits();
         var user = ConfigManager.GetUser();
         var key = ConfigManager.GetKey();
@@ -80,6 +86,7 @@ public partial class Search : Page
             // Display cached results first
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
+                if (searchId != _searchId) return;
                 // Replaces the previous query's results with cached ones before any live results
                 // are appended.
                 SearchResults.Clear();
@@ -93,8 +100,9 @@ public partial class Search : Page
             {
                 var youtubeClient = new YouTubeApiClient(googleApiKey);
 
-                // Make an update search if required using the YouTube API
-                _ = Task.Run(async () =>
+                // Make an update search if required using the YouTube API; awaited, so its errors
+                // are shown and the loading animation runs until its results are in.
+                await Task.Run(async () =>
                 {
                     var liveSearchResults = await youtubeClient.SearchVideosAsync(query, searchLimit);
                     // Only results whose URL is not already among the cached ones are fetched,
@@ -109,7 +117,7 @@ public partial class Search : Page
                         {
                             // Takes the text after the first "v=" as the video id; a URL without
                             // "v=" throws IndexOutOfRangeException, which faults the whole WhenAll
-                            // batch so nothing from it is saved or shown.
+                            // batch so nothing from it is saved or listed; the error is shown.
                             var details = await youtubeClient.GetVideoDetailsAsync(result.URL.Split("v=")[1]);
                             if (details != null)
                             {
@@ -131,6 +139,7 @@ public partial class Search : Page
                     // Update SearchResults collection with detailed results
                     Application.Current.Dispatcher.Invoke(() =>
                     {
+                        if (searchId != _searchId) return;
                         foreach (var detailedResult in detailedResults)
                             SearchResults.Add(detailedResult);
                     });
@@ -162,6 +171,7 @@ public partial class Search : Page
                 // Update the ObservableCollection on the UI thread
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (searchId != _searchId) return;
                     foreach (var result in newResults) SearchResults.Add(result);
                 });
             }

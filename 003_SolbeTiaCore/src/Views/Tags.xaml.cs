@@ -51,8 +51,8 @@ namespace SolbeTia.Core.Views
             // The folder is loaded here and again in Page_Loaded, so the first display reads every
             // file twice.
             LoadMp3Tags(SelectedFolder);
-            // Throws if the configured download folder does not exist, because FileSystemWatcher
-            // rejects a missing path; LoadMp3Tags only shows a message and returns in that case.
+            // A configured download folder that does not exist gets no watcher, because
+            // FileSystemWatcher rejects a missing path; LoadMp3Tags only shows a message then.
             InitializeFileSystemWatcher(SelectedFolder);
             LocalizationHelper.LanguageChanged += OnLanguageChanged;
             ApplyLocalizedHeaders();
@@ -78,6 +78,9 @@ namespace SolbeTia.Core.Views
             {
                 _fileSystemWatcher.Dispose();
             }
+
+            if (!Directory.Exists(folderPath))
+                return;
 
             _fileSystemWatcher = new FileSystemWatcher(folderPath)
             {
@@ -139,8 +142,8 @@ namespace SolbeTia.Core.Views
                                     OriginalYear = file.Tag.Year.ToString(),
                                     TrackNumber = file.Tag.Track,
                                     OriginalTrackNumber = file.Tag.Track,
-                                    AlbumArtist = file.Tag.FirstAlbumArtist,
-                                    OriginalAlbumArtist = file.Tag.FirstAlbumArtist,
+                                    AlbumArtist = string.Join(", ", file.Tag.AlbumArtists),
+                                    OriginalAlbumArtist = string.Join(", ", file.Tag.AlbumArtists),
                                     HasCoverArt = file.Tag.Pictures.Length > 0,
                                     IconPath = "Icons/image.svg",
                                     CoverImagePath = coverImagePath
@@ -242,6 +245,12 @@ namespace SolbeTia.Core.Views
         /// </summary>
         private void LoadMp3Tags(string folderPath)
         {
+            // The covers extracted for the previous rows are temp copies; they go with the rows.
+            foreach (var tag in Mp3Tags.Where(tag => tag.CoverImagePath != null))
+            {
+                try { System.IO.File.Delete(tag.CoverImagePath); }
+                catch { /* Ignore deletion errors */ }
+            }
             Mp3Tags.Clear();
             if (!Directory.Exists(folderPath))
             {
@@ -288,8 +297,8 @@ namespace SolbeTia.Core.Views
                         OriginalYear = tagFile.Tag.Year.ToString(),
                         TrackNumber = tagFile.Tag.Track,
                         OriginalTrackNumber = tagFile.Tag.Track,
-                        AlbumArtist = tagFile.Tag.FirstAlbumArtist,
-                        OriginalAlbumArtist = tagFile.Tag.FirstAlbumArtist,
+                        AlbumArtist = string.Join(", ", tagFile.Tag.AlbumArtists),
+                        OriginalAlbumArtist = string.Join(", ", tagFile.Tag.AlbumArtists),
                         HasCoverArt = tagFile.Tag.Pictures.Length > 0,
                         IconPath = "Icons/image.svg",
                         CoverImagePath = coverImagePath // Set the cover art path
@@ -457,7 +466,7 @@ namespace SolbeTia.Core.Views
                     {
                         Type = TagLib.PictureType.FrontCover,  // Set appropriate picture type
                         Description = "Cover Art",
-                        MimeType = "image/jpeg" // Ensure this matches your image type
+                        MimeType = TagLib.Picture.GetMimeFromExtension(selectedCoverPath)
                     };
 
                     // Set the image to the tag (convert Picture to IPicture[])
@@ -466,6 +475,11 @@ namespace SolbeTia.Core.Views
                     // Save the changes
                     file.Save();
                     selectedTag.HasCoverArt = true;
+
+                    // The viewer shows a temp copy, like the covers read from the files.
+                    string coverImagePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + Path.GetExtension(selectedCoverPath));
+                    System.IO.File.Copy(selectedCoverPath, coverImagePath);
+                    selectedTag.CoverImagePath = coverImagePath;
 
                     // Notify success
                     PureWPF.Helpers.MessageService.Instance.ShowNotification(Strings.CoverUpdated);

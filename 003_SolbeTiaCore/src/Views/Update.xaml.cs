@@ -109,17 +109,24 @@ namespace SolbeTia.Core.Views
                     UseShellExecute = true, // Required for elevation
                     Verb = "runas" // Request elevation
                 };
-                // If the user declines elevation, Process.Start throws and the app does not shut
-                // down.
-                Process.Start(processStartInfo);
+                // If the user declines elevation, Process.Start throws; SolbeTia then stays open
+                // and says why.
+                try
+                {
+                    Process.Start(processStartInfo);
+
+                    // Close the application (SolbeTia)
+                    Application.Current.Shutdown();
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    PureWPF.Helpers.MessageService.Instance.ShowNotification($"Failed to start the updater: {ex.Message}");
+                }
             }
             else
             {
                 PureWPF.Helpers.MessageService.Instance.ShowNotification(Strings.UpdaterNotFound);
             }
-
-            // Close the application (SolbeTia)
-            Application.Current.Shutdown();
         }       
     }
 }
