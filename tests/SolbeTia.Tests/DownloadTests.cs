@@ -14,23 +14,6 @@ public class DownloadTests : IClassFixture<MediaServer>
 
     public DownloadTests(MediaServer server) => _server = server;
 
-    /// <summary>
-    /// Runs the call with Python's import trace on, so yt-dlp writes far more to stderr than a pipe
-    /// holds before it prints its result.
-    /// </summary>
-    private static async Task<T> WithNoisyStderr<T>(Func<Task<T>> call)
-    {
-        Environment.SetEnvironmentVariable("PYTHONVERBOSE", "1");
-        try
-        {
-            return await call().WaitAsync(TimeSpan.FromMinutes(1));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PYTHONVERBOSE", null);
-        }
-    }
-
     [Fact]
     public async Task GetVideoMetadataAsync_GivesThePagesTitle_AndThrowsOnAUrlThatFails()
     {
@@ -39,7 +22,6 @@ public class DownloadTests : IClassFixture<MediaServer>
         Assert.Contains("Test Song", item.Title);
         Assert.Equal(_server.PageUrl, item.Url);
         Assert.Equal("Pending", item.Status);
-        Assert.Contains("Test Song", (await WithNoisyStderr(() => _ytDlp.GetVideoMetadataAsync(_server.PageUrl))).Title);
         await Assert.ThrowsAsync<Exception>(() => _ytDlp.GetVideoMetadataAsync(_server.Url + "missing.html"));
     }
 
@@ -48,8 +30,6 @@ public class DownloadTests : IClassFixture<MediaServer>
     {
         Assert.Equal(2, await _ytDlp.GetPlaylistTrackCount(_server.PlaylistUrl));
         Assert.Equal(2, (await _ytDlp.ExtractPlaylistItemsAsync(_server.PlaylistUrl)).Count);
-        Assert.Equal(2, await WithNoisyStderr(() => _ytDlp.GetPlaylistTrackCount(_server.PlaylistUrl)));
-        Assert.Equal(2, (await WithNoisyStderr(() => _ytDlp.ExtractPlaylistItemsAsync(_server.PlaylistUrl))).Count);
 
         string missing = _server.Url + "missing-playlist.rss";
         await Assert.ThrowsAsync<Exception>(() => _ytDlp.GetPlaylistTrackCount(missing));

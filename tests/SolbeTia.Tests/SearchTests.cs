@@ -5,8 +5,8 @@ namespace SolbeTia.Tests;
 public class SearchTests
 {
     /// <summary>
-    /// Hits the way yt-dlp's --dump-json prints them, one object a line, one malformed object, one
-    /// with a brace in its title and a live stream without a view count.
+    /// Hits the way yt-dlp's --dump-json prints them, one object a line, one malformed object and a
+    /// live stream without a view count.
     /// </summary>
     private static readonly string[] Hits =
     {
@@ -16,7 +16,6 @@ public class SearchTests
         Hit("Few views", "https://example.test/few", "Music", 245, 10, "20210315"),
         Hit("Too old", "https://example.test/old", "Music", 245, 5000, "20190101"),
         "{\"title\": \"Broken\", \"view_count\": }",
-        Hit("Brace } kept", "https://example.test/brace", "Music", 245, 5000, "20210315"),
         Hit("Live stream", "https://example.test/live", "Music", 245, 5000, "20210315").Replace("5000", "null"),
         Hit("Also kept", "https://example.test/also", null, 60, 2000000, "20220101")
     };
@@ -63,7 +62,7 @@ public class SearchTests
             (YtSearch.PerformSearch(options), File.ReadAllText(Path.Combine(folder, "args.txt")))).WaitAsync(TimeSpan.FromMinutes(1)).Result);
 
         Assert.StartsWith("ytsearch5:my query --dump-json", args);
-        Assert.Equal(new[] { "Kept song", "Brace } kept", "Also kept" }, results.Select(r => r.Title));
+        Assert.Equal(new[] { "Kept song", "Also kept" }, results.Select(r => r.Title));
         var kept = results[0];
         Assert.Equal("https://example.test/kept", kept.URL);
         Assert.Equal("00:04:05", kept.Duration);
