@@ -12,7 +12,7 @@ public class UpdateTests
         while (!File.Exists(Path.Combine(folder.FullName, "SolbeTia.slnx")))
             folder = folder.Parent!;
 
-        string expected = File.ReadAllText(Path.Combine(folder.FullName, "003_SolbeTiaCore", "src", "version.txt")).Trim();
+        string expected = File.ReadAllText(Path.Combine(folder.FullName, "SolbeTia.Core", "src", "version.txt")).Trim();
         Assert.Equal(expected, VersionHelper.GetCurrentVersion());
     }
 
