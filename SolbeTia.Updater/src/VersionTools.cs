@@ -1,5 +1,5 @@
 using System;
-using System.IO;          // Added for File operations
+using System.IO;
 using System.Reflection;
 using System.Linq;
 using System.Net.Http;

@@ -29,7 +29,7 @@ namespace SolbeTia.Updater.Helpers
 
             foreach (var dlFile in _missingFiles)
             {
-                await DownloadMissingFiles(dlFile, _installPath);
+                await DownloadMissingFile(dlFile, _installPath);
                 completed++;
 
                 // Report a percentage based on 0–66.
@@ -45,7 +45,7 @@ namespace SolbeTia.Updater.Helpers
         /// <param name="installPath">
         /// Folder where the dependency should be saved.
         /// </param>
-        private async Task DownloadMissingFiles(string dlFile, string installPath)
+        private async Task DownloadMissingFile(string dlFile, string installPath)
         {
             if (dlFile == "yt-dlp.exe")
             {
@@ -57,7 +57,7 @@ namespace SolbeTia.Updater.Helpers
             }
             if (dlFile == "fpcalc.exe")
             {
-                await DownloadFpcal(installPath);
+                await DownloadFpcalc(installPath);
             }
         }
         private string ytdlpUrl = "https://github.com/yt-dlp/yt-dlp/releases/latest/download/yt-dlp.exe";
@@ -146,7 +146,7 @@ namespace SolbeTia.Updater.Helpers
             }
         }
         private string fpcalcUrl = "https://github.com/acoustid/chromaprint/releases/latest/download/chromaprint-fpcalc-1.5.1-windows-x86_64.zip";
-        private async Task DownloadFpcal(string installPath)
+        private async Task DownloadFpcalc(string installPath)
         {
             string fpcalcZipPath = Path.Combine(installPath, "fpcalc.zip");
             string fpcalcExtractPath = Path.Combine(installPath, "fpcalc");
