@@ -40,8 +40,6 @@ namespace SolbeTia.Core.Services
             {
                 MessageService.Instance.LogMessage("yt-dlp.exe not found in the application directory.");
 
-                var updaterPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolbeTia.Updater.exe");
-
                 Process.GetCurrentProcess().Kill();
             }
         }
@@ -339,8 +337,8 @@ namespace SolbeTia.Core.Services
         {
             // The semaphore limits how many DownloadVideoAsync calls run at once; every item
             // starts a task right away and waits for a slot.
-            int MAX_DOWNLOADS = ConfigManager.GetMaxDownloads();
-            SemaphoreSlim semaphore = new SemaphoreSlim(MAX_DOWNLOADS); // Get the max downloads from the config
+            int maxDownloads = ConfigManager.GetMaxDownloads();
+            SemaphoreSlim semaphore = new SemaphoreSlim(maxDownloads); // Get the max downloads from the config
 
             await Task.WhenAll(downloadItems.Select(async item =>
             {
