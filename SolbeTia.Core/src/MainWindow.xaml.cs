@@ -369,12 +369,6 @@ namespace SolbeTia.Core
         public void LoadNavigationBar()
         {
 
-            // Access the theme's resource dictionary
-            var resourceDictionary = Application.Current.Resources;
-
-            // Look up the foreground brush
-            _ = resourceDictionary["ThemeForegroundBrush"];
-
             // Setup items
             var resourceManager = new ResourceManager("PureWPF.Resources.Strings", typeof(ThemeManager).Assembly);
 
@@ -385,13 +379,13 @@ namespace SolbeTia.Core
                 // match the initial navigation below.
                 NavigationListView.ItemsSource = new List<NavigationItem>
                {
-                   new NavigationItem { Icon = $"Icons/home.svg", Text = resourceManager.GetString("NavigationHome", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Home" , Key = "Home" , IsActive = true},
-                   new NavigationItem { Icon = $"Icons/download.svg", Text = resourceManager.GetString("NavigationDownload", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Download" , Key = "Download"},
-                   new NavigationItem { Icon = $"Icons/search.svg", Text = resourceManager.GetString("NavigationSearch", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Search" , Key = "Search"},
-                   new NavigationItem { Icon = $"Icons/tags.svg", Text = resourceManager.GetString("NavigationTags", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Tags" , Key = "Tags"},
-                   new NavigationItem { Icon = $"Icons/convert.svg", Text = resourceManager.GetString("NavigationConverter", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Convert" , Key = "Convert"},
-                   new NavigationItem { Icon = $"Icons/update.svg", Text = resourceManager.GetString("NavigationUpdate", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Update" , Key = "Update"},
-                   new NavigationItem { Icon = $"Icons/settings.svg", Text = resourceManager.GetString("NavigationSettings", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Settings" , Key = "Settings"}
+                   new NavigationItem { Icon = "Icons/home.svg", Text = resourceManager.GetString("NavigationHome", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Home" , Key = "Home" , IsActive = true},
+                   new NavigationItem { Icon = "Icons/download.svg", Text = resourceManager.GetString("NavigationDownload", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Download" , Key = "Download"},
+                   new NavigationItem { Icon = "Icons/search.svg", Text = resourceManager.GetString("NavigationSearch", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Search" , Key = "Search"},
+                   new NavigationItem { Icon = "Icons/tags.svg", Text = resourceManager.GetString("NavigationTags", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Tags" , Key = "Tags"},
+                   new NavigationItem { Icon = "Icons/convert.svg", Text = resourceManager.GetString("NavigationConverter", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Convert" , Key = "Convert"},
+                   new NavigationItem { Icon = "Icons/update.svg", Text = resourceManager.GetString("NavigationUpdate", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Update" , Key = "Update"},
+                   new NavigationItem { Icon = "Icons/settings.svg", Text = resourceManager.GetString("NavigationSettings", System.Globalization.CultureInfo.CurrentUICulture)  ?? "Settings" , Key = "Settings"}
                };
             }
             else
