@@ -39,8 +39,6 @@ namespace SolbeTia.Core.Views
         {
             InitializeComponent();
 
-            string _exeDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
             _ytDlpService = new YtDlpService();
             _downloadUrlAnalyzer = new DownloadUrlAnalyzer(_ytDlpService);
             _downloadQueue = new DownloadQueue();
@@ -162,8 +160,8 @@ namespace SolbeTia.Core.Views
                                     // The enqueue phase fills only the first half of the bar, 0 to
                                     // 50. With 4 tracks in total, the third enqueued track reports
                                     // 3 / 4 * 50 = 37.5.
-                                    double progressMinus = (double)enqueuedTracks / totalTracks * 50; // Progress for the first 50%
-                                    MessageService.Instance.UpdateProgress(progressMinus);
+                                    double enqueueProgress = (double)enqueuedTracks / totalTracks * 50; // Progress for the first 50%
+                                    MessageService.Instance.UpdateProgress(enqueueProgress);
                                 });
                             }
                             else
@@ -172,8 +170,8 @@ namespace SolbeTia.Core.Views
                                 await _downloadUrlAnalyzer.GetPlaylistItemsWithMetadataAsync(multiUrl, _downloadQueue, audioOnly, () =>
                                 {
                                     enqueuedTracks++;
-                                    double progressMinus = (double)enqueuedTracks / totalTracks * 50; // Progress for the first 50%
-                                    MessageService.Instance.UpdateProgress(progressMinus);
+                                    double enqueueProgress = (double)enqueuedTracks / totalTracks * 50; // Progress for the first 50%
+                                    MessageService.Instance.UpdateProgress(enqueueProgress);
                                 });
                             }
                         }
@@ -188,8 +186,8 @@ namespace SolbeTia.Core.Views
                             _downloadQueue.Enqueue(metadata);
                             enqueuedTracks++;
 
-                            double progressMinus = (double)enqueuedTracks / totalTracks * 50; // Progress for the first 50%
-                            MessageService.Instance.UpdateProgress(progressMinus);
+                            double enqueueProgress = (double)enqueuedTracks / totalTracks * 50; // Progress for the first 50%
+                            MessageService.Instance.UpdateProgress(enqueueProgress);
                         }
                     }
                 });
