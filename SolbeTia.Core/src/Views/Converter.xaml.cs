@@ -274,9 +274,9 @@ namespace SolbeTia.Core.Views
             cmbBitrate.Items.Add("320k");
 
             // Load saved bitrate
-            var savedFormat = ConfigManager.GetConverterAudioBitrate();
-            if (cmbBitrate.Items.Contains(savedFormat))
-                cmbBitrate.SelectedItem = savedFormat;
+            var savedBitrate = ConfigManager.GetConverterAudioBitrate();
+            if (cmbBitrate.Items.Contains(savedBitrate))
+                cmbBitrate.SelectedItem = savedBitrate;
             else
                 cmbBitrate.SelectedIndex = 2; // fallback
         }
